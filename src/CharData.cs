@@ -145,12 +145,11 @@ namespace SiruChaCreate
             }
 
             var fs = dir.GetFiles("*.txt");
-            // Declared outside the file loop, so the current character carries over from one file
-            // into the next until another "キャラ名" line appears.
-            CharData now = null;
             bool fc = false;
             foreach (var f in fs)
             {
+                // Each file starts with no current character until its first "キャラ名" line.
+                CharData now = null;
                 using (var sr = new StreamReader(f.FullName, Encoding.GetEncoding("shift_jis")))
                 {
                     // Counts every physical line, including comments and blanks, so reported line
@@ -454,9 +453,8 @@ namespace SiruChaCreate
                     continue;
 
                 // "キャラ名" must come first, because the loader starts a new character only on that
-                // line. The blank-skipping overload means a blank name produces a block the loader
-                // attaches to the previous character.
-                line(ref output, "キャラ名", now.Name);
+                // line. It is written even when the name is blank, so the block stays its own.
+                lineOut(ref output, "キャラ名", now.Name);
                 line(ref output, "性別", now.Sex);
                 line(ref output, "一人称", now.firstCall);
 
@@ -507,7 +505,7 @@ namespace SiruChaCreate
                     else
                     {
                         now.ClothDataInt[k.Key] = new List<int>();
-                        for (var i = 0; i < now.ClothDataInt[k.Key].Count; ++i)
+                        for (var i = 0; i < k.Value.Count; ++i)
                         {
                             now.ClothDataInt[k.Key].Add(0);
                         }
@@ -590,6 +588,7 @@ namespace SiruChaCreate
                 }
                 // Always written, so the default of 50 is saved explicitly when unchanged.
                 line(ref output, "初期限界好感度", now.InitLove);
+                output += now.etcData;
 
                 // Starts with '#', so the loader treats this separator between characters as a
                 // comment.

@@ -96,17 +96,21 @@ namespace SiruChaCreate.Tests
             Write("Mod\\Town", "a.txt", "性別,女", "# comment", "", "キャラ名,A", "筋力目標値,x", "未知の命令,1",
                 "顔合成設定,オフ", "顔パーツ指定,目,a//b/c.png", "顔服装指定,上着,a.png,1", "顔服装指定,上着,b.png,2",
                 "顔服装指定,服装,c.png,x", "戦闘用デフォルト服装画像,d.png,1", "戦闘用デフォルト服装画像,e.png,2");
+            Write("Mod\\Town", "b.txt", "性別,女", "キャラ名,B");
             var errors = new List<string>();
-            var a = CharData.fromDataFolder("Mod\\Town", errors).Single();
+            var datas = CharData.fromDataFolder("Mod\\Town", errors);
+            var a = datas.Single(c => c.Name == "A");
 
+            Assert.Equal(new[] { "Mod\\Town\\b.txt,1:イベント位置名を指定せずに属性を指定できません。" },
+                errors.Where(e => e.Contains("b.txt")));
+            Assert.Equal(new[] { "男", "男" }, datas.Select(c => c.Sex));
             Assert.Equal(new[]
             {
                 "Mod\\Town\\a.txt,1:イベント位置名を指定せずに属性を指定できません。",
                 "Mod\\Town\\a.txt,5:構文エラー。",
                 "Mod\\Town\\a.txt,6:未対応の命令文を使用しました。",
                 "Mod\\Town\\a.txt,11:構文エラー。",
-            }, errors);
-            Assert.Equal("男", a.Sex);
+            }, errors.Where(e => e.Contains("a.txt")));
             Assert.False(a.FaceComp);
             Assert.Equal("a\\b\\c.png", a.FaceData["目"]);
             Assert.Equal(new[] { "b.png" }, a.ClothData["上着"]);
@@ -119,23 +123,30 @@ namespace SiruChaCreate.Tests
         [Fact]
         public void SaveRules()
         {
-            var on = new CharData("Mod\\Town") { Name = "オン", faceBmp = "f.png", ViewInfo = " " };
+            Write("Mod\\Town", "NPCデータ.txt", "キャラ名,オン", "謎の命令,1", "キャラ名,", "性別,女");
+            var loaded = CharData.fromDataFolder("Mod\\Town", new List<string>());
+            var on = loaded[0];
+            on.faceBmp = "f.png";
+            on.ViewInfo = " ";
             on.FaceExpData["笑"] = new Dictionary<string, string> { { "口", "m.png" } };
             on.ClothData["上着"] = new List<string> { "a", "b" };
             on.ClothDataInt["上着"] = new List<int> { 3 };
+            on.ClothData["服装"] = new List<string> { "a.png", "b.png" };
             var off = new CharData("Mod\\Town") { Name = "オフ", FaceComp = false, faceBmp = "f.png" };
             off.FaceExpData["笑"] = new Dictionary<string, string> { { "口", "m.png" } };
             var other = new CharData("Mod\\Field") { Name = "他" };
 
-            CharData.dataSave("Mod\\Town", new[] { on, other, off });
+            CharData.dataSave("Mod\\Town", new[] { on, other, off, loaded[1] });
 
             var blocks = Read("Mod\\Town", "NPCデータ.txt").Split(new[] { "#---" }, StringSplitOptions.None);
-            Assert.Equal(3, blocks.Length);
+            Assert.Equal(4, blocks.Length);
             Assert.StartsWith("キャラ名,オン\r\n", blocks[0]);
             Assert.Contains("顔パーツ指定,目,\r\n", blocks[0]);
             Assert.Contains("表情パーツ指定,笑,口,m.png\r\n", blocks[0]);
             Assert.DoesNotContain("顔基本画像", blocks[0]);
             Assert.Contains("顔服装指定,上着,a,3,b,0\r\n", blocks[0]);
+            Assert.Contains("顔服装指定,服装,a.png,0,b.png,0\r\n", blocks[0]);
+            Assert.Contains("謎の命令,1\n", blocks[0]);
             Assert.DoesNotContain("見切り時表示情報", blocks[0]);
             Assert.DoesNotContain("ターゲットAI", blocks[0]);
             Assert.Contains("筋力目標値,0\r\n", blocks[0]);
@@ -145,6 +156,9 @@ namespace SiruChaCreate.Tests
             Assert.Contains("顔基本画像,f.png\r\n", blocks[1]);
             Assert.DoesNotContain("パーツ指定", blocks[1]);
             Assert.False(Directory.Exists(Path.Combine(root, "Mod", "Field")));
+            var reloaded = CharData.fromDataFolder("Mod\\Town", new List<string>());
+            Assert.Equal(new[] { "オン", "オフ", "" }, reloaded.Select(c => c.Name));
+            Assert.Equal(new[] { "男", "男", "女" }, reloaded.Select(c => c.Sex));
         }
     }
 }
