@@ -145,7 +145,6 @@ namespace SiruChaCreate
             }
 
             var fs = dir.GetFiles("*.txt");
-            bool fc = false;
             foreach (var f in fs)
             {
                 // Each file starts with no current character until its first "キャラ名" line.
@@ -203,13 +202,12 @@ namespace SiruChaCreate
                                         // other value, including a typo, turns it off.
                                         if (sp[1].Equals("オン"))
                                         {
-                                            fc = true;
+                                            now.FaceComp = true;
                                         }
                                         else
                                         {
-                                            fc = false;
+                                            now.FaceComp = false;
                                         }
-                                        now.FaceComp = fc;
                                         break;
                                     }
                                     case "性別":
