@@ -442,7 +442,7 @@ namespace SiruChaCreate
         /// </summary>
         public static void dataSave(string path, CharData[] datas)
         {
-            var cwd = new Dictionary<string, string>();
+            var fileOutputs = new Dictionary<string, string>();
 
             foreach (var now in datas)
             {
@@ -592,11 +592,11 @@ namespace SiruChaCreate
                 // comment.
                 output += "#---------------------------------------------------------------------------#\r\n";
 
-                if (!cwd.ContainsKey(now.FileName))
-                    cwd[now.FileName] = string.Empty;
-                cwd[now.FileName] += output;
+                if (!fileOutputs.ContainsKey(now.FileName))
+                    fileOutputs[now.FileName] = string.Empty;
+                fileOutputs[now.FileName] += output;
             }
-            foreach (var k in cwd)
+            foreach (var k in fileOutputs)
             {
                 // Creates <root>\path\CharaData and any missing parents before each file is
                 // opened.
