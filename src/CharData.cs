@@ -625,30 +625,30 @@ namespace SiruChaCreate
             dir.Create();
         }
 
-        private static void line(ref string line, string m, int p)
+        private static void line(ref string output, string key, int value)
         {
-            line += m + "," + p + "\r\n";
+            output += key + "," + value + "\r\n";
         }
 
         /// <summary>
         /// Skips the key when the value is null, empty or whitespace, so reloading leaves the field
         /// at its constructor default, for example "男" or "なし".
         /// </summary>
-        private static void line(ref string line, string m, string p)
+        private static void line(ref string output, string key, string value)
         {
-            if (!string.IsNullOrWhiteSpace(p))
-                line += m + "," + p + "\r\n";
+            if (!string.IsNullOrWhiteSpace(value))
+                output += key + "," + value + "\r\n";
         }
 
         /// <summary>
         /// Unlike line, this always emits the key and writes an empty value when blank.
         /// </summary>
-        private static void lineOut(ref string line, string m, string p)
+        private static void lineOut(ref string output, string key, string value)
         {
-            if (string.IsNullOrWhiteSpace(p))
-                line += m + ",\r\n";
+            if (string.IsNullOrWhiteSpace(value))
+                output += key + ",\r\n";
             else
-                line += m + "," + p + "\r\n";
+                output += key + "," + value + "\r\n";
         }
     }
 }
